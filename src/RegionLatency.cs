@@ -181,7 +181,7 @@ internal sealed class RegionLatency : MonoBehaviour
         // Codes already queued by this discovery. Repeated codes in the region list are ignored,
         // and any code never offered is marked unreachable.
         var offered = new HashSet<string>();
-        string appId = ServerConfig.LocalGameId("C:\\", china, false);
+        string appId = ServerConfig.LocalGameId(BepInEx.Paths.PluginPath, china, false);
         // With no local AppId, or one equal to the stock AppId, every row of this group is marked
         // unreachable.
         if (appId == null || PhotonRoute.IsStockId(appId, settings))

@@ -146,7 +146,7 @@ internal static class RegionMenu
     private static bool TryShowCustomRows(MenuPageRegions page)
     {
         var serverSettings = PhotonNetwork.PhotonServerSettings;
-        var codes = CustomCodes("C:\\", serverSettings ? serverSettings.AppSettings : null,
+        var codes = CustomCodes(BepInEx.Paths.PluginPath, serverSettings ? serverSettings.AppSettings : null,
             BetterCustomServer.Log.LogWarning);
         // Returning false lets the native list run unchanged.
         if (codes == null) return false;
