@@ -20,12 +20,6 @@ namespace ExitGames.Client.Photon
     public enum ConnectionProtocol { Udp, Tcp, WebSocket, WebSocketSecure }
 
     public enum PeerStateValue { Disconnected, Connecting, Connected, Disconnecting }
-
-    public class PhotonPeer
-    {
-        public PeerStateValue PeerState { get; internal set; }
-        public void StopThread() => PeerState = PeerStateValue.Disconnected;
-    }
 }
 
 namespace Photon.Realtime
@@ -40,7 +34,7 @@ namespace Photon.Realtime
 
     public enum AuthModeOption { Auth, AuthOnce, AuthOnceWss }
 
-    public enum CustomAuthenticationType : byte { Custom, Steam, None = byte.MaxValue }
+    public enum CustomAuthenticationType : byte { Custom, None = byte.MaxValue }
 
     public enum ClientAppType { Realtime, Voice }
 
@@ -69,7 +63,11 @@ namespace Photon.Realtime
         public object AuthPostData { get; set; }
     }
 
-    public class LoadBalancingPeer : PhotonPeer { }
+    public class LoadBalancingPeer
+    {
+        public PeerStateValue PeerState { get; internal set; }
+        public void StopThread() => PeerState = PeerStateValue.Disconnected;
+    }
 
     public class Region(string code, int roundTrip)
     {
