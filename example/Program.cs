@@ -59,7 +59,7 @@ public static class Host
                 "pick" => Rows().First(row => row.textName.text == rest).Pick(),
                 "user" => $"steam user {SteamClient.SteamId = ulong.Parse(rest)}",
                 "host" => Lobby(SteamLobbyManager.instance.HostLobby()),
-                "join" => Lobby(SteamLobbyManager.instance.currentLobby = new Steamworks.Data.Lobby(ulong.Parse(rest))),
+                "join" => Lobby(SteamLobbyManager.instance.JoinLobby(ulong.Parse(rest))),
                 "data" => Data(rest),
                 "connect" => Connected(PhotonNetwork.NetworkingClient, FindGame().Connect()),
                 "voice" => Connected(PunVoiceClient.Instance.Client, FindGame().ConnectVoice()),

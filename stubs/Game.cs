@@ -150,7 +150,7 @@ public class SteamLobbyManager : MonoBehaviour
     void Awake() => instance = this;
 
     public Lobby HostLobby() => currentLobby = SteamMatchmaking.CreateLobby();
-    public void JoinLobby(ulong id) => currentLobby = new Lobby(id);
+    public Lobby JoinLobby(ulong id) => currentLobby = new Lobby(id);
 }
 
 /// <summary>The game's Photon connections, with its stock server settings.</summary>
