@@ -156,7 +156,7 @@ public class BetterCustomServer : BaseUnityPlugin
     /// </summary>
     internal static string Text(string chinese, string english)
     {
-        if ((bool)LocalizationManager.instance)
+        if (LocalizationManager.instance)
         {
             string lang = SemiFunc.LocaleGetCode();
             return string.Equals(lang, "zh", StringComparison.OrdinalIgnoreCase)
@@ -252,7 +252,7 @@ internal static class LobbyConfigSync
     internal static void OnDataChanged(Lobby lobby)
     {
         if (!BetterCustomServer.EnableMod.Value
-            && (ulong)lobby.Id == (ulong)publishedLobby.Id
+            && lobby.Id == publishedLobby.Id
             && !string.IsNullOrEmpty(Read(lobby))) ClearPublished();
     }
 

@@ -155,7 +155,7 @@ internal static class RegionMenu
         var parent = page.transformStartPosition.parent;
         // Unity runs the component's Start later, so the rows added below are in Rows before
         // probing begins.
-        var latency = ((UnityEngine.Component)page).gameObject.AddComponent<RegionLatency>();
+        var latency = page.gameObject.AddComponent<RegionLatency>();
         foreach (string code in codes)
         {
             latency.Rows.Add(code, CreateCustomRow(page, position, parent, code));
