@@ -105,14 +105,14 @@ internal static class RegionMenu
         int first = patched.FindIndex(instruction => instruction.Calls(disconnect));
         int last = patched.FindLastIndex(instruction => instruction.Calls(disconnect));
         int connected = patched.FindIndex(instruction => instruction.Calls(connectForDiscovery));
-        int repair = patched.FindIndex(instruction => instruction.Calls(recalculate));
+        int recalculated = patched.FindIndex(instruction => instruction.Calls(recalculate));
         var scroll = AccessTools.Field(typeof(MenuPageRegions), nameof(MenuPageRegions.menuScrollBox));
         // The layout checks require a first Disconnect, then the connect call, then a later last
         // Disconnect. RecalculateScrollHeight must sit four instructions after the last
         // Disconnect, and the instruction two after it must load menuScrollBox. On any mismatch,
         // only the connect replacement is applied.
         if (self?.FieldType != typeof(MenuPageRegions) || first < 0 || connected <= first ||
-            last <= connected || repair != last + 4 || !patched[last + 2].LoadsField(scroll))
+            last <= connected || recalculated != last + 4 || !patched[last + 2].LoadsField(scroll))
         {
             BetterCustomServer.Log.LogWarning("Region menu layout changed. Using the native region list.");
             return patched;
